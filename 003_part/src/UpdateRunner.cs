@@ -176,7 +176,7 @@ internal static class UpdateRunner
                 AseLiteInstalUtils.Setup.ActualizarCfg(applicationPath);
                 new AseLiteInstalUtils.Estadistica
                 {
-                    Operacion = AseLiteInstalUtils.Estadistica.Operaciones.Actualizar,
+                    Operacion = AseLiteInstalUtils.Estadistica.Operaciones.Actualizacion,
                     AseLitePath = applicationPath,
                     AseLiteVersion = version,
                     Resultado = true,
@@ -195,7 +195,7 @@ internal static class UpdateRunner
                 }
                 new AseLiteInstalUtils.Estadistica
                 {
-                    Operacion = AseLiteInstalUtils.Estadistica.Operaciones.Actualizar,
+                    Operacion = AseLiteInstalUtils.Estadistica.Operaciones.Actualizacion,
                     AseLitePath = applicationPath,
                     AseLiteVersion = version,
                     Resultado = false,
