@@ -192,15 +192,13 @@ public static class Installer
 		//Obtenemos la versión del ejecutable en ejecución
 		Version app_version = System.Reflection.Assembly.GetEntryAssembly().GetName().Version;
 
-		// MajorRevision and MinorRevision are the high and low 16 bits of Revision, and Build is
-		// not logged. For example, 1.2.3.65539 is shown with 1, 2, 1, 3. The invariant culture
-		// keeps the number format independent of the machine.
+		// The invariant culture keeps the number format independent of the machine.
 		String s = String.Format(System.Globalization.CultureInfo.InvariantCulture,
 									Resources.Estructurautofect,
 									app_version.Major,
 									app_version.Minor,
-									app_version.MajorRevision,
-									app_version.MinorRevision);
+									app_version.Build,
+									app_version.Revision);
 
 		Log.Add(String.Format(Resources.Versionautofect, s));
 

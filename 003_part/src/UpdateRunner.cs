@@ -87,8 +87,8 @@ internal static class UpdateRunner
             string versionText = string.Format((System.IFormatProvider)System.Globalization.CultureInfo.InvariantCulture, StringResolver.Resolve(-1800103910), new object[] {
                 version.Major,
                 version.Minor,
-                version.MajorRevision,
-                version.MinorRevision
+                version.Build,
+                version.Revision
             });
             AseLiteInstalUtils.Log.Add(string.Format(StringResolver.Resolve(-1800103824), (object)versionText));
             updatePath = AseLiteUpdate.Properties.Settings.Default.UpdateDefaultPath;
