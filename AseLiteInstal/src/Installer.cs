@@ -558,13 +558,9 @@ public static class Installer
 	/// <param name="msg">Mensaje</param>
 	public static void ReportProgress(int value, string msg)
 	{
-	    object[] o = new object[2];
-	    o[0] = value;
-	    o[1] = msg;
-	    
 		// m_main must already be assigned; Run sets it before the first call. Run executes on the
 		// UI thread inside the Activated handler, so Invoke calls SetProgressBar directly.
-		m_main.Invoke(m_main.progressCallback, o);
+		m_main.Invoke(m_main.progressCallback, value, msg);
 		// Together with the sleep in SetProgressBar, each report pauses about 400 ms.
 		System.Threading.Thread.Sleep(200);
 	}

@@ -43,13 +43,13 @@ internal static partial class StringResolver
         {
             value ^= -~-~~-~-~-~((219916386 ^ seedA) - seedB);
         }
-        callerType = (object)method != null ? method.DeclaringType : null;
-        if ((object)callerType == (object)typeof(System.RuntimeMethodHandle))
+        callerType = method != null ? method.DeclaringType : null;
+        if (callerType == typeof(System.RuntimeMethodHandle))
         {
             value ^= (262511243 + seedA ^ seedB) + depth;
             flags = StringResolver.ResolverFlags.ReflectionCaller | flags;
         }
-        else if ((object)callerType == null)
+        else if (callerType == null)
         {
             // Without a declaring type the caller is classed by the public key token of the
             // assembly one frame further up.
@@ -80,9 +80,7 @@ internal static partial class StringResolver
     internal static string Resolve(int id)
     {
         string value;
-        StringResolver.StringTable lockTarget = cache;
-        System.Threading.Monitor.Enter((object)lockTarget);
-        try
+        lock (cache)
         {
             value = cache.Find(id);
             if (value != null)
@@ -90,10 +88,6 @@ internal static partial class StringResolver
                 return value;
             }
             return ResolveCore(id, true);
-        }
-        finally
-        {
-            System.Threading.Monitor.Exit((object)lockTarget);
         }
     }
 
@@ -126,7 +120,7 @@ internal static partial class StringResolver
     {
         System.Diagnostics.StackFrame frame = trace.GetFrame(frameIndex + 1);
         System.Reflection.Assembly assembly = frame != null ? frame.GetMethod()?.DeclaringType?.Assembly : null;
-        if ((object)assembly != null)
+        if (assembly != null)
         {
             System.Reflection.AssemblyName name = GetAssemblyName(assembly);
             byte[] token = GetPublicKeyToken(name);
@@ -396,7 +390,7 @@ internal static partial class StringResolver
             if (total != result.Length)
             {
                 byte[] trimmed = new byte[total];
-                System.Buffer.BlockCopy((System.Array)result, 0, (System.Array)trimmed, 0, total);
+                System.Buffer.BlockCopy(result, 0, trimmed, 0, total);
                 result = trimmed;
             }
             return result;

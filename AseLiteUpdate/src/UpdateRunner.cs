@@ -69,12 +69,12 @@ internal static class UpdateRunner
         AseLiteInstalUtils.Log.Initialize();
         AseLiteInstalUtils.Log.Add(new string('=', 80));
         AseLiteInstalUtils.Log.AddTimed(StringResolver.Resolve(-1800103609));
-        AseLiteInstalUtils.Log.Add(string.Format(StringResolver.Resolve(-1800103587), (object)System.Environment.MachineName));
-        AseLiteInstalUtils.Log.Add(string.Format(StringResolver.Resolve(-1800103501), (object)System.Environment.UserDomainName));
-        AseLiteInstalUtils.Log.Add(string.Format(StringResolver.Resolve(-1800103536), (object)System.Environment.UserName));
-        AseLiteInstalUtils.Log.Add(string.Format(StringResolver.Resolve(-1800103439), (object)System.Environment.OSVersion.VersionString));
+        AseLiteInstalUtils.Log.Add(string.Format(StringResolver.Resolve(-1800103587), System.Environment.MachineName));
+        AseLiteInstalUtils.Log.Add(string.Format(StringResolver.Resolve(-1800103501), System.Environment.UserDomainName));
+        AseLiteInstalUtils.Log.Add(string.Format(StringResolver.Resolve(-1800103536), System.Environment.UserName));
+        AseLiteInstalUtils.Log.Add(string.Format(StringResolver.Resolve(-1800103439), System.Environment.OSVersion.VersionString));
         executableDirectory = System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location);
-        AseLiteInstalUtils.Log.Add(string.Format(StringResolver.Resolve(-1800103468), (object)executableDirectory));
+        AseLiteInstalUtils.Log.Add(string.Format(StringResolver.Resolve(-1800103468), executableDirectory));
         // Requires a drive-letter path such as "C:\\App"; a UNC path like "\\\\server\\share"
         // fails here. Assumes the path has at least two characters.
         if (executableDirectory[1] != ':')
@@ -83,45 +83,42 @@ internal static class UpdateRunner
             return false;
         }
         version = System.Reflection.Assembly.GetEntryAssembly().GetName().Version;
+        string versionText = string.Format(System.Globalization.CultureInfo.InvariantCulture, StringResolver.Resolve(-1800103910),
+            version.Major,
+            version.Minor,
+            version.Build,
+            version.Revision);
+        AseLiteInstalUtils.Log.Add(string.Format(StringResolver.Resolve(-1800103824), versionText));
+        updatePath = AseLiteUpdate.Properties.Settings.Default.UpdateDefaultPath;
+        if (string.IsNullOrEmpty(updatePath))
         {
-            string versionText = string.Format((System.IFormatProvider)System.Globalization.CultureInfo.InvariantCulture, StringResolver.Resolve(-1800103910), new object[] {
-                version.Major,
-                version.Minor,
-                version.Build,
-                version.Revision
-            });
-            AseLiteInstalUtils.Log.Add(string.Format(StringResolver.Resolve(-1800103824), (object)versionText));
-            updatePath = AseLiteUpdate.Properties.Settings.Default.UpdateDefaultPath;
-            if (string.IsNullOrEmpty(updatePath))
-            {
-                AseLiteInstalUtils.Log.Add(StringResolver.Resolve(-1800103841));
-                return false;
-            }
-            // Relative settings are resolved against the executable's folder, not the current
-            // directory, e.g. "..\\Updates" with "C:\\App\\Bin" becomes "C:\\App\\Updates" once
-            // compacted.
-            updatePath = System.IO.Path.Combine(executableDirectory, updatePath);
-            updatePath = AseLiteInstalUtils.Setup.CompactarPath(updatePath);
-            AseLiteInstalUtils.Log.Add(string.Format(StringResolver.Resolve(-1800103692), (object)updatePath));
-            updateZipFileName = AseLiteUpdate.Properties.Settings.Default.UpdateZipFileName;
-            if (string.IsNullOrEmpty(updateZipFileName))
-            {
-                AseLiteInstalUtils.Log.Add(StringResolver.Resolve(-1800103725));
-                return false;
-            }
-            AseLiteInstalUtils.Log.Add(string.Format(StringResolver.Resolve(-1800103064), (object)updateZipFileName));
-            appPath = AseLiteUpdate.Properties.Settings.Default.AppDefaultPath;
-            if (string.IsNullOrEmpty(appPath))
-            {
-                AseLiteInstalUtils.Log.Add(StringResolver.Resolve(-1800103073));
-                return false;
-            }
-            appPath = System.IO.Path.Combine(executableDirectory, appPath);
-            appPath = AseLiteInstalUtils.Setup.CompactarPath(appPath);
-            AseLiteInstalUtils.Log.Add(string.Format(StringResolver.Resolve(-1800102933), (object)appPath));
-            AseLiteInstalUtils.Log.AddTimed(StringResolver.Resolve(-1800102951));
-            return result;
+            AseLiteInstalUtils.Log.Add(StringResolver.Resolve(-1800103841));
+            return false;
         }
+        // Relative settings are resolved against the executable's folder, not the current
+        // directory, e.g. "..\\Updates" with "C:\\App\\Bin" becomes "C:\\App\\Updates" once
+        // compacted.
+        updatePath = System.IO.Path.Combine(executableDirectory, updatePath);
+        updatePath = AseLiteInstalUtils.Setup.CompactarPath(updatePath);
+        AseLiteInstalUtils.Log.Add(string.Format(StringResolver.Resolve(-1800103692), updatePath));
+        updateZipFileName = AseLiteUpdate.Properties.Settings.Default.UpdateZipFileName;
+        if (string.IsNullOrEmpty(updateZipFileName))
+        {
+            AseLiteInstalUtils.Log.Add(StringResolver.Resolve(-1800103725));
+            return false;
+        }
+        AseLiteInstalUtils.Log.Add(string.Format(StringResolver.Resolve(-1800103064), updateZipFileName));
+        appPath = AseLiteUpdate.Properties.Settings.Default.AppDefaultPath;
+        if (string.IsNullOrEmpty(appPath))
+        {
+            AseLiteInstalUtils.Log.Add(StringResolver.Resolve(-1800103073));
+            return false;
+        }
+        appPath = System.IO.Path.Combine(executableDirectory, appPath);
+        appPath = AseLiteInstalUtils.Setup.CompactarPath(appPath);
+        AseLiteInstalUtils.Log.Add(string.Format(StringResolver.Resolve(-1800102933), appPath));
+        AseLiteInstalUtils.Log.AddTimed(StringResolver.Resolve(-1800102951));
+        return result;
     }
 
     private static void FinishLog()
@@ -165,7 +162,7 @@ internal static class UpdateRunner
     private static bool ApplyUpdate(string applicationPath, System.Version version, string fileName)
     {
         bool success = true;
-        AseLiteInstalUtils.Log.AddTimed(string.Format(StringResolver.Resolve(-1800103393), (object)version.ToString(), (object)fileName));
+        AseLiteInstalUtils.Log.AddTimed(string.Format(StringResolver.Resolve(-1800103393), version.ToString(), fileName));
         if (AseLiteInstalUtils.Setup.Backup(updatePath, fileName, applicationPath))
         {
             if (AseLiteInstalUtils.Setup.ExtraerFicheros(updatePath, fileName, applicationPath))

@@ -729,7 +729,7 @@ namespace AseLiteInstalUtils
         {
             Version result = null;
 
-            string sVersion = Path.Combine(applicationPath, FICHERO_ASELITE_VERSION); ;
+            string sVersion = Path.Combine(applicationPath, FICHERO_ASELITE_VERSION);
 
             Log.AddTimed(string.Format("Leer fichero version: {0}", sVersion));
             result = ObtenerVersionFichero(sVersion);
